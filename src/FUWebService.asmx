@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="FUWebService.asmx.cs" Class="FileUploadWeb.FUWebService" %>
