@@ -171,13 +171,13 @@ namespace FileUploadWeb
             for (int i = 0; i < kasalar.Length; i++)
             {
                 string FMesaj = ConfigurationManager.AppSettings["PathMesaj"].ToString() + subeKod + @"\MESAJ." + kasalar[i].PadLeft(3, '0');
-                string TMesaj = MPath + @"\MESAJ." + kasalar[i].PadLeft(3, '0');
+                string TMesaj = MPath + @"\MESAJ." + kasalar[i].PadLeft(3, '0') + "." + Guid.NewGuid();
                 if (!IsUnder(SPath, FMesaj) || !IsUnder(MPath, TMesaj))
                     continue;
                 if (File.Exists(FMesaj))
                 {
-                    // The message is read from a copy in the shared TEMP folder, which is deleted
-                    // after the first line is taken.
+                    // The message is read from a copy of this call's own in the shared TEMP folder,
+                    // which is deleted after the first line is taken.
                     File.Copy(FMesaj, TMesaj, true);
                     FMesaj = TMesaj;
 

@@ -6,7 +6,7 @@ url=http://127.0.0.1:$PORT/FUWebService.asmx
 setting() { sed -n "s|.*key=\"$1\" value=\"\([^\"]*\)\".*|\1|p" src/Web.config; }
 up=$(setting Path) mesaj=$(setting PathMesaj) sube=TEST$$
 setsid ./start.sh > /tmp/fileuploadweb-test.log 2>&1 &
-trap 'kill -- -$!; rm -rf "$up$sube" "$mesaj$sube"' EXIT
+trap 'kill -- -$!; rm -rf "$up$sube" "$mesaj$sube" "$mesaj${sube}B"' EXIT
 for i in $(seq 180); do curl -sf "$url?wsdl" > /dev/null && break; sleep 1; done
 pass=0 fail=0
 check() { if [ "$2" = "$3" ]; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL: $1: got '$2', want '$3'"; fi; }
@@ -51,6 +51,10 @@ check "empty message" "$(cat "$mesaj$sube/MESAJ.003")" 300000000000000
 echo "1000 yeni fiyat" > "$mesaj$sube/MESAJ.005"
 check "get" "$(call GetMesaj "<kasa>3,7,5</kasa><subeKod>$sube</subeKod>")" "1000 yeni fiyat"
 check "get none" "$(call GetMesaj "<kasa>3,7</kasa><subeKod>$sube</subeKod>")" ""
+mkdir -p "$mesaj${sube}B"; cp "$mesaj$sube"/MESAJ.00[37] "$mesaj${sube}B"; echo "1000 B" > "$mesaj${sube}B/MESAJ.005"
+check "concurrent, two branches" "$({ for i in $(seq 50); do call GetMesaj "<kasa>3,7,5</kasa><subeKod>$sube</subeKod>" &
+  call GetMesaj "<kasa>3,7,5</kasa><subeKod>${sube}B</subeKod>" & done; wait; } | sort | uniq -c | tr -s ' ')" " 50 1000 B
+ 50 1000 yeni fiyat"
 check "temp copy gone" "$(ls "${mesaj}TEMP" | grep -c MESAJ)" 0
 
 # DownloadFile
