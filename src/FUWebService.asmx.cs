@@ -25,8 +25,8 @@ namespace FileUploadWeb
         public bool Check(AuthHeader Auth)
         {
             if (Auth != null &&
-                Auth.Username == "YOUR_USERNAME" &&
-                Auth.Password == "YOUR_PASSWORD")
+                Auth.Username == ConfigurationManager.AppSettings["Username"].ToString() &&
+                Auth.Password == ConfigurationManager.AppSettings["Password"].ToString())
                 return true;
             else
                 return false;

@@ -6,7 +6,8 @@ url=http://127.0.0.1:$PORT/FUWebService.asmx
 setting() { sed -n "s|.*key=\"$1\" value=\"\([^\"]*\)\".*|\1|p" src/Web.config; }
 up=$(setting Path) mesaj=$(setting PathMesaj) sube=TEST$$
 setsid ./start.sh > /tmp/fileuploadweb-test.log 2>&1 &
-trap 'kill -- -$!; rm -rf "$up$sube" "$mesaj$sube" "$mesaj${sube}B"' EXIT
+cp src/Web.config /tmp/fileuploadweb-Web.config.$$
+trap 'kill -- -$!; rm -rf "$up$sube" "$mesaj$sube" "$mesaj${sube}B"; mv /tmp/fileuploadweb-Web.config.$$ src/Web.config' EXIT
 for i in $(seq 180); do curl -sf "$url?wsdl" > /dev/null && break; sleep 1; done
 pass=0 fail=0
 check() { if [ "$2" = "$3" ]; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL: $1: got '$2', want '$3'"; fi; }
@@ -61,6 +62,11 @@ check "temp copy gone" "$(ls "${mesaj}TEMP" | grep -c MESAJ)" 0
 head -c 300 /dev/urandom > "$mesaj$sube/d.bin"
 check "download" "$(call DownloadFile "<fileName>d.bin</fileName><subeKod>$sube</subeKod>")" "$(base64 -w0 "$mesaj$sube/d.bin")"
 check "download missing" "$(call DownloadFile "<fileName>yok.bin</fileName><subeKod>$sube</subeKod>")" ""
+
+# The credentials are settings: a new password holds without a rebuild
+sed -i 's|value="YOUR_PASSWORD"|value="YENI"|' src/Web.config
+for i in $(seq 20); do r=$(call GetMesaj "<kasa>5</kasa><subeKod>$sube</subeKod>" YENI); [ "$r" = "1000 yeni fiyat" ] && break; sleep 0.5; done
+check "password from Web.config" "$r" "1000 yeni fiyat"
 
 echo "$pass passed, $fail failed"
 [ "$fail" = 0 ] || { cat /tmp/fileuploadweb-test.log; false; }
