@@ -72,10 +72,12 @@ namespace FileUploadWeb
 
                 //zip dosyasını file name path ile kaydediyor
                 MemoryStream str = new MemoryStream(f);
-                FileStream nfs = new FileStream(FullPath, FileMode.Create);
-                str.WriteTo(nfs);
-                str.Close(); str.Dispose();
-                nfs.Close(); nfs.Dispose();
+                using (FileStream nfs = new FileStream(FullPath, FileMode.Create))
+                {
+                    str.WriteTo(nfs);
+                    str.Close(); str.Dispose();
+                    nfs.Close(); nfs.Dispose();
+                }
 
                 //sadece .zip oluyor
                 zip = Ionic.Zip.ZipFile.Read(FullPath);
@@ -221,16 +223,18 @@ namespace FileUploadWeb
                 // Deleting first, with OpenOrCreate, makes sure no tail of an older, longer file
                 // remains.
                 File.Delete(MPath);
-                FileStream fin = new FileStream(MPath, FileMode.OpenOrCreate, FileAccess.Write);
-                StreamWriter write = new StreamWriter(fin);
-                // A non-empty errorMessage writes a 4-prefixed line with the text; an empty one
-                // writes a 3-prefixed line.
-                if (errorMessage != "")
-                    write.WriteLine("400000000000000 " + errorMessage);
-                else
-                    write.WriteLine("300000000000000");
-                write.Flush();
-                write.Close(); fin.Close();
+                using (FileStream fin = new FileStream(MPath, FileMode.OpenOrCreate, FileAccess.Write))
+                {
+                    StreamWriter write = new StreamWriter(fin);
+                    // A non-empty errorMessage writes a 4-prefixed line with the text; an empty one
+                    // writes a 3-prefixed line.
+                    if (errorMessage != "")
+                        write.WriteLine("400000000000000 " + errorMessage);
+                    else
+                        write.WriteLine("300000000000000");
+                    write.Flush();
+                    write.Close(); fin.Close();
+                }
             }
             return "";
         }
