@@ -223,9 +223,9 @@ namespace FileUploadWeb
                 // Deleting first, with OpenOrCreate, makes sure no tail of an older, longer file
                 // remains.
                 File.Delete(MPath);
-                using (FileStream fin = new FileStream(MPath, FileMode.OpenOrCreate, FileAccess.Write))
+                using (FileStream fout = new FileStream(MPath, FileMode.OpenOrCreate, FileAccess.Write))
                 {
-                    StreamWriter write = new StreamWriter(fin);
+                    StreamWriter write = new StreamWriter(fout);
                     // A non-empty errorMessage writes a 4-prefixed line with the text; an empty one
                     // writes a 3-prefixed line.
                     if (errorMessage != "")
@@ -233,7 +233,7 @@ namespace FileUploadWeb
                     else
                         write.WriteLine("300000000000000");
                     write.Flush();
-                    write.Close(); fin.Close();
+                    write.Close(); fout.Close();
                 }
             }
             return "";
