@@ -107,8 +107,8 @@ namespace FileUploadWeb
             string[] zipfiles = Directory.GetFiles(FPath, "*.zip");
             for (int i = 0; i < zipfiles.Length; i++)
             {
-                DateTime date2 = File.GetLastWriteTime(zipfiles[i]);
-                if (date2 < DateTime.Now.AddHours(-1))
+                DateTime lastWriteTime = File.GetLastWriteTime(zipfiles[i]);
+                if (lastWriteTime < DateTime.Now.AddHours(-1))
                 {
                     try
                     {
