@@ -99,7 +99,7 @@ namespace FileUploadWeb
                 if (zip != null) zip.Dispose();
                 // Failures are returned as the message text rather than a SOAP fault; callers
                 // treat anything other than "OK" as an error.
-                return ex.Message.ToString();
+                return ex.Message;
             }
 
             // Archives in the folder last written more than an hour ago are removed, including
