@@ -80,7 +80,7 @@ namespace FileUploadWeb
                 }
 
                 //sadece .zip oluyor
-                zip = Ionic.Zip.ZipFile.Read(FullPath);
+                zip = ZipFile.Read(FullPath);
 
                 // Entry names come from the archive, so each is resolved and checked before
                 // extracting; one bad entry aborts with a message and leaves earlier entries
